@@ -1,0 +1,13 @@
+namespace WellaZa
+{
+	/// <summary>
+	/// Outcome of checking an Omega installation for a given user.
+	/// </summary>
+	internal enum OmegaProbeStatus
+	{
+		Ok,
+		InvalidUser,
+		OmegaRunning,
+		Error,
+	}
+}

@@ -26,6 +26,7 @@ namespace WellaZa.Tests
             Config = Path.Combine(Path.GetTempPath(), "wz-" + Guid.NewGuid().ToString("N").Substring(0, 10));
             Directory.CreateDirectory(Config);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Config);
+            Environment.SetEnvironmentVariable("HOME", Config);
             string path = Environment.GetEnvironmentVariable("PATH") ?? "";
             string stubs = Path.Combine(Root, "stubs");
             if (!path.StartsWith(stubs)) Environment.SetEnvironmentVariable("PATH", stubs + ":" + Path.Combine(Root, ".tools") + ":" + path);
@@ -39,6 +40,19 @@ namespace WellaZa.Tests
         }
 
         public string Home => Paths.Home;
+
+        /// <summary>A copy of the Omega stand-in (stubs/omega), so its AkciaOmega.log stays the test's own.</summary>
+        public string Omega()
+        {
+            string dir = Path.Combine(Config, "Omega");
+            foreach (var src in Directory.GetFiles(Path.Combine(Root, "stubs", "omega"), "*", SearchOption.AllDirectories))
+            {
+                string dest = dir + src.Substring(Path.Combine(Root, "stubs", "omega").Length);
+                Directory.CreateDirectory(Path.GetDirectoryName(dest));
+                File.Copy(src, dest);
+            }
+            return dir;
+        }
 
         public void Write(string name, string text) => File.WriteAllText(Path.Combine(Home, name), text, Encoding.UTF8);
 
@@ -93,6 +107,14 @@ namespace WellaZa.Tests
                 p.WaitForExit();
                 return p.ExitCode;
             }
+        }
+
+        /// <summary>What the Explorer stand-in was asked to open (it runs on its own, so wait for it).</summary>
+        public string Explorer()
+        {
+            string log = Path.Combine(Config, "explorer.log");
+            for (int i = 0; i < 50 && !File.Exists(log); i++) System.Threading.Thread.Sleep(100);
+            return File.ReadAllText(log).Trim();
         }
 
         /// <summary>The task the schtasks stand-in keeps, or null.</summary>

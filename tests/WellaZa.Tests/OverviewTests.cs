@@ -66,9 +66,7 @@ namespace WellaZa.Tests
                 h.Write("pairings.txt", Harness.Line("s1", "A", 60) + "\n");
                 var f = h.Form();
                 Harness.Click(f, "Otvoriť logy");
-                string log = Path.Combine(h.Config, "explorer.log");
-                for (int i = 0; i < 50 && !File.Exists(log); i++) System.Threading.Thread.Sleep(100);
-                Assert.Equal("explorer: " + Paths.LogDir, File.ReadAllText(log).Trim());
+                Assert.Equal("explorer: " + Paths.LogDir, h.Explorer());
             }
         }
     }

@@ -15,6 +15,7 @@ namespace WellaZa.Tests
                 var f = h.Form();
                 Assert.True(Harness.Find<Button>(f, "Prihlásiť sa cez elnoza.si").Visible);
                 Assert.Equal("Neprihlásený.", Harness.Find<Label>(f, "Neprihlásený").Text);
+                Assert.Equal("Omega sa nenašla – vyberte jej priečinok (obsahuje Intro.exe)", Harness.Find<Label>(f, "Omega sa nenašla").Text);
             }
             using (var h = new Harness())
             {

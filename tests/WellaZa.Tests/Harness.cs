@@ -18,6 +18,7 @@ namespace WellaZa.Tests
     internal class Harness : IDisposable
     {
         public static readonly string Root = FindRoot();
+        static readonly string Keys = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "wz-mono-keys")).FullName;
         public readonly string Config;
         MainForm form;
 
@@ -26,7 +27,9 @@ namespace WellaZa.Tests
             Config = Path.Combine(Path.GetTempPath(), "wz-" + Guid.NewGuid().ToString("N").Substring(0, 10));
             Directory.CreateDirectory(Config);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Config);
-            Environment.SetEnvironmentVariable("HOME", Config);
+            // Mono keeps the user's DPAPI keys under XDG_CONFIG_HOME/.mono and this process keeps the first
+            // folder it used; the engine's DPAPI helper must find the same keys, so every Home shares them.
+            Process.Start("ln", "-s \"" + Keys + "\" \"" + Path.Combine(Config, ".mono") + "\"").WaitForExit();
             string path = Environment.GetEnvironmentVariable("PATH") ?? "";
             string stubs = Path.Combine(Root, "stubs");
             if (!path.StartsWith(stubs)) Environment.SetEnvironmentVariable("PATH", stubs + ":" + Path.Combine(Root, ".tools") + ":" + path);
@@ -62,8 +65,23 @@ namespace WellaZa.Tests
         public static string Line(string id, string name, int minutes, string outDir = "out", string firmId = "", string user = "", bool auto = false, string mode = "journal", string db = "")
             => string.Join("\t", id, name, "FIRMA", outDir, minutes.ToString(), "1", "1", "", firmId, user, auto ? "1" : "0", mode, db);
 
+        /// <summary>pairings.txt and config.psd1 as the program writes them.</summary>
+        public void Pairings(string api, string mode, string omegaDir, params string[] lines)
+        {
+            var list = lines.Select(Pairing.FromLine).ToList();
+            Pairing.SaveAll(list);
+            ConfigWriter.Write(api, "/api/connector/omega/v1", mode, api + "/oauth/token", OAuth.ClientId, omegaDir, true, false, list);
+        }
+
+        public Dictionary<string, object> State(string id) => Json.Parse(Read("state/pairing_" + id + ".json"));
+
+        public string Log(string prefix) => File.ReadAllText(Directory.GetFiles(Paths.LogDir, prefix + "_*.log").Single());
+
+        /// <summary>MainForm as Program.Main starts it: engine extracted, brand loaded.</summary>
         public MainForm Form()
         {
+            Paths.EnsureEngine();
+            Brand.Init();
             form = new MainForm();
             form.Show();
             Application.DoEvents();

@@ -109,6 +109,7 @@ namespace WellaZa.Tests
                     foreach (var part in new[] { "OmegaDir", omega, "Intro.exe", "Alfa s.r.o. (s1)", "Alfa.mdb", "Importný priečinok", "Zaregistrovaná" })
                         Assert.Contains(part, summary);
                 }
+                File.Delete(zip);
             }
         }
     }

@@ -79,7 +79,7 @@ namespace WellaZa.Tests
 
         /// <summary>What a browser does for OAuth.Login: authorize with a PKCE pair, follow the redirect's code
         /// into the code exchange; stored the way Login returns it, with the access token already expired.</summary>
-        static Dictionary<string, object> BrowserSignIn(OAuth.Endpoints ep)
+        internal static Dictionary<string, object> BrowserSignIn(OAuth.Endpoints ep)
         {
             string verifier = "verifier-" + Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N");
             string challenge;

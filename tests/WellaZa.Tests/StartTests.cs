@@ -40,6 +40,8 @@ namespace WellaZa.Tests
                 Assert.Equal(new[] { "Home", "Bridge extracted", "Module extracted", "HasKey", "HasTokens", "Pairings", "TaskExists",
                     "Logo", "OmegaDir", "OmegaRunning", "selftest OK" }, lines.Select(l => l.Split('=')[0]));
                 Assert.Contains("Home=" + h.Home, lines);
+                Assert.Contains("Bridge extracted=True", lines);
+                Assert.Contains("Module extracted=True", lines);
                 Assert.Contains("Pairings=2", lines);
                 Assert.Contains("TaskExists=True", lines);
                 Assert.Contains("Logo=True", lines);

@@ -34,7 +34,6 @@ namespace WellaZa
 
         static string Send(HttpWebRequest req)
         {
-            req.Timeout = 30000;
             try
             {
                 using (var resp = (HttpWebResponse)req.GetResponse()) return Read(resp);

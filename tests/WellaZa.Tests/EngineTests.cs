@@ -139,7 +139,7 @@ namespace WellaZa.Tests
                 Assert.Contains("Gama: 2 doklady → elnoza_s2_", info);
                 Assert.Contains("\nimport: naimportované súbory: 1 (firma FIRMA)", info);
                 var list = Harness.All<ListView>(f).Single(l => l.Visible);
-                Assert.Equal("OK · " + DateTime.Now.ToString("dd.MM. HH:mm"), list.Items[0].SubItems[4].Text);
+                Assert.Matches(@"^OK · \d\d\.\d\d\. \d\d:\d\d$", list.Items[0].SubItems[4].Text);
                 Assert.Equal("○  Automatika je zastavená  ·  čaká na import do Omegy: 1 súborov – 1 naimportujte v Omege ručne (Firma → Import)",
                     Harness.All<Label>(f).First(l => l.Text.StartsWith("○")).Text);
 
@@ -149,6 +149,10 @@ namespace WellaZa.Tests
                 for (int i = 0; i < 300 && Harness.Info(f) == "Importujem do Omegy…"; i++) { System.Threading.Thread.Sleep(100); Application.DoEvents(); }
                 Assert.StartsWith("Import do Omegy dokončený.\nGama: import: naimportované súbory: 1 (firma FIRMA)", Harness.Info(f));
                 Assert.Empty(Directory.GetFiles(auto, "*.txt"));
+                File.WriteAllText(Path.Combine(auto, "elnoza_s2_20261201_090000.txt"), "R00\tT00\r\n", Cp1250);
+                typeof(MainForm).GetMethod("OverviewTick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(f, null);
+                Assert.Matches(@"čaká na import do Omegy: 2 súborov – ďalší automatický pokus o \d\d:\d\d, alebo kliknite „Stiahnuť a importovať“; 1 naimportujte v Omege ručne \(Firma → Import\)$",
+                    Harness.All<Label>(f).First(l => l.Text.StartsWith("○")).Text);
 
                 Vault.SaveKey("wrong");
                 Harness.Click(f, "Stiahnuť a importovať");

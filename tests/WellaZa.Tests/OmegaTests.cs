@@ -43,13 +43,16 @@ namespace WellaZa.Tests
                 Harness.Click(f, "Uložiť a spustiť");
                 Assert.Equal("Vyberte aspoň odoslané alebo došlé faktúry.", Harness.Info(f));
                 Harness.Find<CheckBox>(f, "Došlé faktúry").Checked = true;
+                Harness.All<ComboBox>(f).Single(c => c.Text.Contains("@")).Text = "nový@gama.sk";
+                firm.SelectedIndex = 0;
+                firm.SelectedIndex = 1;
                 Harness.All<ComboBox>(f).Single(c => c.Items.Contains("každých 15 minút")).SelectedIndex = 0;
                 Assert.Equal("Zhrnutie:  Gama účtovníctvo s.r.o.  →  GAMA,  každých 15 min,  došlé.  Priečinok: C:\\OmegaImport\\GAMA",
                     Harness.Find<Label>(f, "Zhrnutie:").Text);
                 Harness.Click(f, "Uložiť a spustiť");
 
                 Assert.Equal(Harness.Line("s1", "Alfa s.r.o.", 120) + "\n" + string.Join("\t", "s2", "Gama účtovníctvo s.r.o.", "GAMA",
-                    Path.Combine("C:\\OmegaImport", "GAMA"), "15", "0", "1", "", "", "uctovnik@example.sk", "0", "invoices", "") + "\n", h.Read("pairings.txt"));
+                    Path.Combine("C:\\OmegaImport", "GAMA"), "15", "0", "1", "", "", "nový@gama.sk", "0", "invoices", "") + "\n", h.Read("pairings.txt"));
                 Assert.Equal(new[] { "s1", "s2" }, ((System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, object>>)h.Psd1()["Pairings"]).Select(p => p["SubjectId"]));
                 Assert.Equal(omega, h.Psd1()["OmegaDir"]);
                 Assert.Equal(omega, Settings.Load()["OmegaDir"]);

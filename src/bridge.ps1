@@ -236,8 +236,9 @@ function Invoke-Import($Config, $Pairing)
                 }
                 if (-not $result.Ok)
                 {
-                    Update-State $id @{ lastError = 'import ' + [IO.Path]::GetFileName($file) + ': ' + $result.Message }
-                    Add-Failure $Pairing ('import ' + [IO.Path]::GetFileName($file) + ': ' + $result.Message)
+                    $message = 'import ' + [IO.Path]::GetFileName($file) + ': ' + $result.Message
+                    Update-State $id @{ lastError = $message }
+                    Add-Failure $Pairing $message
                     break
                 }
                 Move-OmegaTxtProcessed $file

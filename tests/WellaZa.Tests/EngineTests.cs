@@ -133,6 +133,7 @@ namespace WellaZa.Tests
                 h.Pairings(api.Url, "apikey", omega, Harness.Line("s1", "Alfa", 30, manual), Harness.Line("s2", "Gama", 30, auto, "1", "Správca", true));
                 Vault.SaveKey("wz-demo-key-1");
                 var f = h.Form();
+                Action tick = () => typeof(MainForm).GetMethod("OverviewTick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(f, null);
                 Harness.Click(f, "Stiahnuť a importovať");
                 string info = Harness.Info(f);
                 Assert.StartsWith("Sťahovanie dokončené bez chýb.\nAlfa: 3 doklady → elnoza_s1_", info);
@@ -141,18 +142,18 @@ namespace WellaZa.Tests
                 var list = Harness.All<ListView>(f).Single(l => l.Visible);
                 Assert.Matches(@"^OK · \d\d\.\d\d\. \d\d:\d\d$", list.Items[0].SubItems[4].Text);
                 Assert.Equal("○  Automatika je zastavená  ·  čaká na import do Omegy: 1 súborov – 1 naimportujte v Omege ručne (Firma → Import)",
-                    Harness.All<Label>(f).First(l => l.Text.StartsWith("○")).Text);
+                    Harness.TaskLine(f));
 
                 File.WriteAllText(Path.Combine(auto, "elnoza_s2_20261201_080000.txt"), "R00\tT00\r\n", Cp1250);
-                typeof(MainForm).GetMethod("OverviewTick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(f, null);
+                tick();
                 Assert.Equal("Importujem do Omegy…", Harness.Info(f));
                 for (int i = 0; i < 300 && Harness.Info(f) == "Importujem do Omegy…"; i++) { System.Threading.Thread.Sleep(100); Application.DoEvents(); }
                 Assert.StartsWith("Import do Omegy dokončený.\nGama: import: naimportované súbory: 1 (firma FIRMA)", Harness.Info(f));
                 Assert.Empty(Directory.GetFiles(auto, "*.txt"));
                 File.WriteAllText(Path.Combine(auto, "elnoza_s2_20261201_090000.txt"), "R00\tT00\r\n", Cp1250);
-                typeof(MainForm).GetMethod("OverviewTick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(f, null);
+                tick();
                 Assert.Matches(@"čaká na import do Omegy: 2 súborov – ďalší automatický pokus o \d\d:\d\d, alebo kliknite „Stiahnuť a importovať“; 1 naimportujte v Omege ručne \(Firma → Import\)$",
-                    Harness.All<Label>(f).First(l => l.Text.StartsWith("○")).Text);
+                    Harness.TaskLine(f));
 
                 Vault.SaveKey("wrong");
                 Harness.Click(f, "Stiahnuť a importovať");

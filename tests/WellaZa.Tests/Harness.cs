@@ -100,6 +100,9 @@ namespace WellaZa.Tests
         public static T Find<T>(Control root, string text) where T : Control
             => All<T>(root).First(c => c.Text.StartsWith(text));
 
+        /// <summary>The overview's task line (● running, ○ stopped).</summary>
+        public static string TaskLine(Control root) => All<Label>(root).First(l => l.Text.StartsWith("●") || l.Text.StartsWith("○")).Text;
+
         /// <summary>The visible message box of the form's current page.</summary>
         public static string Info(Control root) => All<InfoBox>(root).Where(b => b.Visible && b.Parent.Visible).Select(b => b.Text).FirstOrDefault() ?? "";
 

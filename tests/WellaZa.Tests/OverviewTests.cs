@@ -8,8 +8,6 @@ namespace WellaZa.Tests
 {
     public class OverviewTests
     {
-        static string TaskLine(Form f) => Harness.All<Label>(f).First(l => l.Text.StartsWith("●") || l.Text.StartsWith("○")).Text;
-
         [Fact]
         public void Toggle_registers_the_task_with_the_smallest_interval_and_stops_it()
         {
@@ -17,17 +15,17 @@ namespace WellaZa.Tests
             {
                 h.Write("pairings.txt", Harness.Line("s1", "A", 60) + "\n" + Harness.Line("s2", "B", 15) + "\n");
                 var f = h.Form();
-                Assert.StartsWith("○  Automatika je zastavená", TaskLine(f));
+                Assert.StartsWith("○  Automatika je zastavená", Harness.TaskLine(f));
                 Harness.Click(f, "Zastaviť / spustiť automatiku");
                 string task = h.Task();
                 Assert.Contains("<Interval>PT15M</Interval>", task);
                 Assert.Contains("<Arguments>/pull</Arguments>", task);
                 Assert.Equal(typeof(MainForm).Assembly.Location, Scheduler.CurrentCommand());
-                Assert.Equal("●  Automatika beží (kým je prihlásený " + Environment.MachineName + "\\" + Environment.UserName + ")", TaskLine(f), ignoreCase: true);
+                Assert.Equal("●  Automatika beží (kým je prihlásený " + Environment.MachineName + "\\" + Environment.UserName + ")", Harness.TaskLine(f), ignoreCase: true);
                 Assert.Equal("Automatika spustená (každých 15 min).", Harness.Info(f));
                 Harness.Click(f, "Zastaviť / spustiť automatiku");
                 Assert.Null(h.Task());
-                Assert.StartsWith("○  Automatika je zastavená", TaskLine(f));
+                Assert.StartsWith("○  Automatika je zastavená", Harness.TaskLine(f));
                 Assert.StartsWith("Automatika zastavená.", Harness.Info(f));
             }
         }

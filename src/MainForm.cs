@@ -64,13 +64,14 @@ namespace WellaZa
             MaximizeBox = false;
             BackColor = Color.White;
             Font = new Font("Segoe UI", 9.75f);
+            bool iconSet = false;
             try
             {
                 using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("app.ico"))
-                    if (stream != null) this.Icon = new Icon(stream, 32, 32);
+                    if (stream != null) { this.Icon = new Icon(stream, 32, 32); iconSet = true; }
             }
             catch { }
-            if (Icon == null)
+            if (!iconSet)
             {
                 try { this.Icon = Icon.ExtractAssociatedIcon(Assembly.GetExecutingAssembly().Location); } catch { }
             }

@@ -86,7 +86,8 @@ namespace WellaZa
             log("Otváram prehliadač na prihlásenie…");
             // The listener is already accepting before the browser opens, so a quick redirect
             // cannot arrive at a closed port.
-            Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+            try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
+            catch { try { listener.Stop(); } catch { } throw; }
 
             string code = null, err = null;
             var done = new ManualResetEvent(false);

@@ -444,7 +444,7 @@ namespace WellaZa
             cmbUser = new ComboBox();
             cmbUser.DropDownStyle = ComboBoxStyle.DropDown;
             cmbUser.Font = new Font("Segoe UI", 9.75f);
-            cmbUser.Text = Get("OmegaUser", "Správca");
+            cmbUser.Text = Get("OmegaUser", OmegaInstall.DefaultUser);
             cmbUser.SetBounds(420, 164, 332, 26);
             cmbUser.TextUpdate += (s, e) => typedUser = cmbUser.Text.Trim();
             cmbUser.SelectionChangeCommitted += (s, e) => typedUser = "";
@@ -521,7 +521,7 @@ namespace WellaZa
             UpdateSummary();
         }
 
-        string ChosenMode() => rdoInvoices.Checked ? "invoices" : "journal";
+        string ChosenMode() => rdoInvoices.Checked ? Pairing.ModeInvoices : Pairing.ModeJournal;
 
         static string ModeText(Pairing p)
         {
@@ -587,7 +587,7 @@ namespace WellaZa
                 foreach (var u in users)
                     if (u.IsAdmin) { selected = u.Login; break; }
             }
-            if (selected.Length == 0) selected = kept.Length > 0 ? kept : "Správca";
+            if (selected.Length == 0) selected = kept.Length > 0 ? kept : OmegaInstall.DefaultUser;
             cmbUser.Text = selected;
             if (firm != null && users.Count == 0)
             {
@@ -1153,8 +1153,8 @@ namespace WellaZa
         {
             foreach (string line in File.ReadLines(path, Encoding.GetEncoding(1250)))
             {
-                if (line.StartsWith("R00\tT00", StringComparison.Ordinal)) return "journal";
-                if (line.StartsWith("R00\tT01", StringComparison.Ordinal)) return "invoices";
+                if (line.StartsWith("R00\tT00", StringComparison.Ordinal)) return Pairing.ModeJournal;
+                if (line.StartsWith("R00\tT01", StringComparison.Ordinal)) return Pairing.ModeInvoices;
             }
             return "";
         }

@@ -305,10 +305,10 @@ namespace WellaZa
         {
             if(!System.IO.File.Exists(path)) return "chýba";
             System.IO.FileInfo info=new System.IO.FileInfo(path);
-            string product="";
+            string version="";
             // FileVersion may be null for files without a version resource; it is then left out.
-            try{product=System.Diagnostics.FileVersionInfo.GetVersionInfo(path).FileVersion??"";}catch{}
-            return "existuje"+(product.Length>0?", verzia "+product:"")+", "+Size(info.Length)+", "+
+            try{version=System.Diagnostics.FileVersionInfo.GetVersionInfo(path).FileVersion??"";}catch{}
+            return "existuje"+(version.Length>0?", verzia "+version:"")+", "+Size(info.Length)+", "+
                 info.LastWriteTime.ToString("yyyy-MM-dd HH:mm:ss");
         }
 
@@ -551,9 +551,9 @@ namespace WellaZa
                 {
                     // On 64-bit systems both registry views are reported, labelled with the 32-bit
                     // view as the one the connector uses.
-                    string suffix="Windows PowerShell";
+                    string label="Windows PowerShell";
                     if(Environment.Is64BitOperatingSystem)
-                        suffix+=view==Microsoft.Win32.RegistryView.Registry32?" (32-bit, používa ju konektor)":
+                        label+=view==Microsoft.Win32.RegistryView.Registry32?" (32-bit, používa ju konektor)":
                             " (64-bit)";
                     using(Microsoft.Win32.RegistryKey baseKey=Microsoft.Win32.RegistryKey.OpenBaseKey(
                         Microsoft.Win32.RegistryHive.LocalMachine,view))
@@ -561,7 +561,7 @@ namespace WellaZa
                         @"SOFTWARE\Microsoft\PowerShell\3\PowerShellEngine"))
                     {
                         string version=key==null?"":Str(key.GetValue("PowerShellVersion"));
-                        Line(suffix,version.Length>0?version:"nenájdená (chýba kľúč PowerShellEngine)");
+                        Line(label,version.Length>0?version:"nenájdená (chýba kľúč PowerShellEngine)");
                     }
                 }
                 // The System folder path is resolved for the current process, so in a 32-bit
@@ -646,10 +646,10 @@ namespace WellaZa
                 // registered.
                 if(!exists) return;
 
-                string mode;
-                string principal=Scheduler.Principal(out mode);
-                Line("Účet úlohy",principal.Length>0?principal+(mode.Length>0?" ("+mode+
-                    (mode=="InteractiveToken"?" = beží len, kým je tento účet prihlásený":"")+")":""):
+                string logonType;
+                string principal=Scheduler.Principal(out logonType);
+                Line("Účet úlohy",principal.Length>0?principal+(logonType.Length>0?" ("+logonType+
+                    (logonType=="InteractiveToken"?" = beží len, kým je tento účet prihlásený":"")+")":""):
                     "nepodarilo sa prečítať");
                 string currentUser=Environment.UserDomainName+@"\"+Environment.UserName;
                 // Only the account name after the last backslash is compared, so a domain-prefix

@@ -614,9 +614,9 @@ namespace WellaZa
             if (chosen == null || chosen.Id == firmPreselectedFor) return;
             firmPreselectedFor = chosen.Id;
             rdoJournal.Checked = true;
-            bool sql = cmbFirma.DropDownStyle == ComboBoxStyle.DropDownList;
-            chkAutoImport.Checked = sql;
-            if (!sql) return;
+            bool listed = cmbFirma.DropDownStyle == ComboBoxStyle.DropDownList;
+            chkAutoImport.Checked = listed;
+            if (!listed) return;
             int best = -1, bestYear = int.MinValue;
             string want = (chosen.Name ?? "").Trim();
             for (int n = 0; n < cmbFirma.Items.Count; n++)
@@ -631,9 +631,9 @@ namespace WellaZa
 
         void UpdateAutoImportState()
         {
-            bool sql = cmbFirma.DropDownStyle == ComboBoxStyle.DropDownList;
-            if (!sql) chkAutoImport.Checked = false;
-            chkAutoImport.Enabled = sql;
+            bool listed = cmbFirma.DropDownStyle == ComboBoxStyle.DropDownList;
+            if (!listed) chkAutoImport.Checked = false;
+            chkAutoImport.Enabled = listed;
         }
 
         string FirmFolder()

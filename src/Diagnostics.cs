@@ -358,7 +358,7 @@ namespace WellaZa
                 if(type==System.IO.DriveType.Fixed) return "lokálny disk "+drive;
                 if(type==System.IO.DriveType.Removable) return "vymeniteľný disk "+drive;
                 if(type==System.IO.DriveType.NoRootDirectory) return "disk "+drive+" nie je pripojený";
-                return "disk "+drive+" ("+new System.IO.DriveInfo(drive).DriveType+")";
+                return "disk "+drive+" ("+type+")";
             }
             catch(Exception err)
             {

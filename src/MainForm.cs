@@ -579,7 +579,7 @@ namespace WellaZa
             cmbUser.Items.Clear();
             foreach (var u in users) cmbUser.Items.Add(u.Login);
             cmbUser.EndUpdate();
-            string selected = this.typedUser;
+            string selected = typedUser;
             if (selected.Length == 0 && HasLogin(users, typedNow)) selected = typedNow;
             if (selected.Length == 0 && HasLogin(users, kept)) selected = kept;
             if (selected.Length == 0)
@@ -690,21 +690,19 @@ namespace WellaZa
             add.SetBounds(28, y, 145, 40);
             add.Click += (s, e) => { GoTo(2); LoadSubjects(); };
             pOverview.Controls.Add(add);
-            var pull = new FlatButton();
-            pull.Primary = false;
-            pull.Text = "Stiahnuť a importovať";
-            pull.SetBounds(181, y, 160, 40);
-            pull.Click += (s, e) => PullNow();
-            pOverview.Controls.Add(pull);
-            btnPull = pull;
-            var imp = new FlatButton();
-            imp.Primary = false;
-            imp.Text = "Importovať do Omegy teraz";
-            imp.SetBounds(301, y, 197, 40);
-            imp.Visible = false;
-            imp.Click += (s, e) => ImportNow();
-            pOverview.Controls.Add(imp);
-            btnImport = imp;
+            btnPull = new FlatButton();
+            btnPull.Primary = false;
+            btnPull.Text = "Stiahnuť a importovať";
+            btnPull.SetBounds(181, y, 160, 40);
+            btnPull.Click += (s, e) => PullNow();
+            pOverview.Controls.Add(btnPull);
+            btnImport = new FlatButton();
+            btnImport.Primary = false;
+            btnImport.Text = "Importovať do Omegy teraz";
+            btnImport.SetBounds(301, y, 197, 40);
+            btnImport.Visible = false;
+            btnImport.Click += (s, e) => ImportNow();
+            pOverview.Controls.Add(btnImport);
             var rm = new FlatButton();
             rm.Primary = false;
             rm.Text = "Odstrániť vybrané";
@@ -719,13 +717,12 @@ namespace WellaZa
             logsBtn.SetBounds(28, y2, 102, 40);
             logsBtn.Click += (s, e) => Process.Start("explorer.exe", Paths.LogDir);
             pOverview.Controls.Add(logsBtn);
-            var diag = new FlatButton();
-            diag.Primary = false;
-            diag.Text = "Diagnostika";
-            diag.SetBounds(138, y2, 100, 40);
-            diag.Click += (s, e) => CollectDiagnostics();
-            pOverview.Controls.Add(diag);
-            btnDiag = diag;
+            btnDiag = new FlatButton();
+            btnDiag.Primary = false;
+            btnDiag.Text = "Diagnostika";
+            btnDiag.SetBounds(138, y2, 100, 40);
+            btnDiag.Click += (s, e) => CollectDiagnostics();
+            pOverview.Controls.Add(btnDiag);
 
             lblTask = new Label();
             lblTask.AutoSize = true;
@@ -1236,13 +1233,12 @@ namespace WellaZa
                 taskUser = taskExists ? Scheduler.Principal(out taskLogon) : "";
                 taskCheckedAt = DateTime.Now;
             }
-            bool exists = taskExists;
             int pending = PendingTotal();
             int autoPending = PendingAutoImport();
             string why;
             int importable = PendingImportableNow(out why);
-            string text = exists ? "●  Automatika beží" : "○  Automatika je zastavená";
-            if (exists && taskUser.Length > 0)
+            string text = taskExists ? "●  Automatika beží" : "○  Automatika je zastavená";
+            if (taskExists && taskUser.Length > 0)
             {
                 text += taskLogon == "InteractiveToken"
                     ? " (kým je prihlásený " + taskUser + ")"
@@ -1265,7 +1261,7 @@ namespace WellaZa
                     text += (autoPending > 0 ? "; " : " – ") + (pending - autoPending) + " naimportujte v Omege ručne (Firma → Import)";
             }
             lblTask.Text = text;
-            lblTask.ForeColor = exists ? Brand.Ok : Brand.Muted;
+            lblTask.ForeColor = taskExists ? Brand.Ok : Brand.Muted;
         }
 
         static bool SameAccount(string a, string b)
@@ -1457,7 +1453,6 @@ namespace WellaZa
             busy = true;
             SetOverviewButtons(false);
             infoOverview.Show("Importujem do Omegy…", Brand.Muted);
-            int pendingBefore = autoPending;
             var thread = new System.Threading.Thread(() =>
             {
                 int code;
@@ -1467,7 +1462,7 @@ namespace WellaZa
                 try
                 {
                     if (!IsDisposed && IsHandleCreated)
-                        BeginInvoke(new Action(() => ImportFinished(code, pendingBefore, error)));
+                        BeginInvoke(new Action(() => ImportFinished(code, autoPending, error)));
                 }
                 catch { }
             }) { IsBackground = true };

@@ -47,7 +47,7 @@ namespace WellaZa
 			using (var s = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream(resId))
 			{
 				if (s == null) return; // no engine baked in
-				var raw = new System.IO.MemoryStream();
+				var raw = new MemoryStream();
 				s.CopyTo(raw);
 				var body = raw.ToArray();
 				byte[] content;

@@ -72,9 +72,9 @@ namespace WellaZa
 				string dir = OmegaInstall.FindDir(Setting(settings, "OmegaDir", ""));
 				// Without a known Omega directory nothing is resolved and nothing is logged.
 				if (dir == null) return;
-				var pairings = WellaZa.Pairing.LoadAll();
+				var pairings = Pairing.LoadAll();
 				string err;
-				int filled = WellaZa.Pairing.FillMissingDbPaths(pairings, dir, out err);
+				int filled = Pairing.FillMissingDbPaths(pairings, dir, out err);
 				var unresolved = new List<string>();
 				foreach (var p in pairings)
 					if (string.IsNullOrEmpty(p.OmegaDbPath) && !string.IsNullOrEmpty(p.OmegaFirmId))
@@ -88,7 +88,7 @@ namespace WellaZa
 				// Files are rewritten only when at least one pairing changed; otherwise
 				// pairings.txt and config.psd1 stay as they were.
 				if (filled == 0) return;
-				WellaZa.Pairing.SaveAll(pairings);
+				Pairing.SaveAll(pairings);
 				var tokens = Vault.LoadTokens();
 				ConfigWriter.Write(Setting(settings, "Api", "https://api.elnoza.example"), Setting(settings, "Prefix", "/api/connector/omega/v1"),
 					Setting(settings, "Mode", "oauth"), tokens != null ? Json.Str(tokens, "token_endpoint") : "", OAuth.ClientId,

@@ -973,7 +973,7 @@ namespace WellaZa
 
         static string FreqText(int m) => m == 60 ? "každú hodinu" : m == 15 ? "každých 15 min" : m == 120 ? "každé 2 hodiny" : "každých 30 min";
 
-        static string San(string s)
+        static string Sanitize(string s)
         {
             var sb = new StringBuilder();
             foreach (char ch in s)
@@ -991,7 +991,7 @@ namespace WellaZa
             string what = rdoInvoices.Checked
                 ? (chkIssued.Checked ? "odoslané" : "") + (chkIssued.Checked && chkReceived.Checked ? " + " : "") + (chkReceived.Checked ? "došlé" : "")
                 : "zaúčtované doklady (druhy dokladov podľa nastavení prenosu do Omegy vo elnoza.si)";
-            lblSummary.Text = "Zhrnutie:  " + chosen.Name + "  →  " + (firm.Length > 0 ? firm : "(vyberte firmu)") + ",  " + FreqText(Minutes()) + ",  " + what + (chkAutoImport.Checked ? ",  automatický import do Omegy" : "") + ".  Priečinok: C:\\OmegaImport\\" + San(firm);
+            lblSummary.Text = "Zhrnutie:  " + chosen.Name + "  →  " + (firm.Length > 0 ? firm : "(vyberte firmu)") + ",  " + FreqText(Minutes()) + ",  " + what + (chkAutoImport.Checked ? ",  automatický import do Omegy" : "") + ".  Priečinok: C:\\OmegaImport\\" + Sanitize(firm);
         }
 
         void FinishPairing(bool skipVerify)
@@ -1022,7 +1022,7 @@ namespace WellaZa
             p.Mode = ChosenMode();
             p.Issued = chkIssued.Checked;
             p.Received = chkReceived.Checked;
-            p.OutDir = Path.Combine("C:\\OmegaImport", San(omegaFirm));
+            p.OutDir = Path.Combine("C:\\OmegaImport", Sanitize(omegaFirm));
             p.AutoImportBat = "";
             p.OmegaFirmId = firm != null ? firm.Id : "";
             p.OmegaDbPath = ((firm != null ? firm.DbPath : null) ?? "").Trim();

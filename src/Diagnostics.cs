@@ -490,7 +490,7 @@ namespace WellaZa
                 Section("Omega");
                 Try("Omega",delegate(){Omega(settings,omegaDir);});
 
-                Section("Plánovaná úloha OblaFen");
+                Section("Plánovaná úloha "+Scheduler.TaskName);
                 Try("plánovaná úloha",delegate(){ScheduledTask();});
 
                 Section("Párovania (pairings.txt)");
